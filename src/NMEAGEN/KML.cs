@@ -384,7 +384,7 @@ namespace NMEAGEN
             // XmlReader를 사용하여 KML 파일을 읽기 전용으로 엽니다.
             XmlReader reader = XmlReader.Create(kmlPath);
             // 현재 처리 중인 gid
-            string currentGid = "";
+            string? currentGid = null;
 
             // XML 데이터 읽기
             while (reader.Read())
