@@ -674,7 +674,7 @@ namespace NMEAVIEW
         // ============================================================
         private void BtnClear2_Click(object sender, RoutedEventArgs e)
         {
-            webui?.ClearGPS2Point();
+            webui?.ClearGPS3Point();
         }
 
         // ============================================================
@@ -842,7 +842,7 @@ namespace NMEAVIEW
         // ============================================================
         private void BtnClear3_Click(object sender, RoutedEventArgs e)
         {
-            webui?.ClearGPS3Point();
+            webui?.ClearGPS4Point();
         }
         // ============================================================
         //Play3 = Open PNT4
