@@ -36,6 +36,11 @@ namespace NMEAGEN.Tests
             Assert.Equal(3730, gps.Latitude, 9);
             Assert.Equal(12715, gps.Longitude, 9);
 
+            // South and west keep the minutes on the same side as the degrees.
+            var southWest = Coordinate.WGS84toGPS(new GPSCoord(-37.5, -127.25));
+            Assert.Equal(-3730, southWest.Latitude, 9);
+            Assert.Equal(-12715, southWest.Longitude, 9);
+
             var wgs = Coordinate.GPStoWGS84(new WGS84Coord(37.5, 127.25));
             Assert.Equal(3730, wgs.Latitude, 9);
             Assert.Equal(12715, wgs.Longitude, 9);
@@ -48,6 +53,13 @@ namespace NMEAGEN.Tests
 
             Assert.Equal(500, Coordinate.distance(Seoul, moved), 1);
             Assert.Equal(500, Coordinate.distance(Seoul.Latitude, Seoul.Longitude, moved.Latitude, moved.Longitude), 1);
+
+            // 126°E parts zones 51 and 52: a step across it is still measured on one grid.
+            var west = new WGS84Coord(37.5, 125.9999);
+            var east = Coordinate.AddXYDistance(west, 30, 40);
+            Assert.Equal(52, Coordinate.GetZoneNumber(east.Longitude));
+            Assert.Equal(50, Coordinate.distance(west, east), 1);
+            Assert.Equal(50, Coordinate.distance(west.Latitude, west.Longitude, east.Latitude, east.Longitude), 1);
         }
 
         [Fact]

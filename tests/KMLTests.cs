@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using NMEAGEN;
 using Xunit;
@@ -125,6 +126,29 @@ namespace NMEAGEN.Tests
             Assert.Equal("", KML.ReadLaneDirPlacemark(path, "_up"));
             Assert.Equal("", KML.ReadLaneNodePlacemark(path, "L9_in"));
             Assert.Empty(KML.ReadLaneStringCoordinates(path, "L9_in"));
+        }
+
+        [Fact]
+        public void Readers_ReadDotDecimalsUnderACommaCulture()
+        {
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            var saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                string path = Write("map.kml", PlacemarkKml);
+
+                AssertCoord(37.5, 127.1, KML.ReadQGISMAPCoordinates(Write("qgis.kml", QgisKml)).refpoint);
+                Assert.Equal("refPoint:37.450000,127.050000\n", KML.ReadRefPointPlacemark(path));
+                Assert.StartsWith("L1_in P0:37.500000,127.100000\n", KML.ReadLaneNodePlacemark(path, "L1_in"));
+                AssertCoord(37.7, 127.3, KML.ReadLaneStringCoordinates(path, "L2_out")[0]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
         }
     }
 }

@@ -88,16 +88,16 @@ namespace NMEAGEN
         }
 
         /// <summary>
-        /// Packs each value as whole degrees × 100 + minutes. For latitude 37.5, Floor gives 37 and
-        /// 0.5 × 60 = 30 minutes, so the result is 3730.
+        /// Packs each value as whole degrees × 100 + minutes. For latitude 37.5, Truncate gives 37
+        /// and 0.5 × 60 = 30 minutes, so the result is 3730; -37.5 gives -3730.
         /// </summary>
         public static WGS84Coord WGS84toGPS(GPSCoord coord)
         {
             double x = coord.Latitude;
             double y = coord.Longitude;
-            double y1 = Math.Floor(x);
+            double y1 = Math.Truncate(x);
             double y2 = ((x - Math.Truncate(y1)) * 60);
-            double x1 = Math.Floor(y);
+            double x1 = Math.Truncate(y);
             double x2 = ((y - Math.Truncate(x1)) * 60);
             double lat = y1 * 100 + y2;
             double lon = x1 * 100 + x2;
@@ -105,7 +105,7 @@ namespace NMEAGEN
         }
 
         /// <summary>
-        /// Uses the same packing, but the (int) cast truncates toward zero and the result is
+        /// Uses the same packing, with the (int) cast truncating toward zero, and the result is
         /// rounded to five decimals. Longitude 127.25 gives 127 × 100 + 0.25 × 60 = 12715.
         /// </summary>
         public static GPSCoord GPStoWGS84(WGS84Coord coord)
@@ -148,13 +148,12 @@ namespace NMEAGEN
         /// <returns>distance</returns>
         public static double distance(double slat, double slon, double dlat, double dlon)
         {
-            // Each endpoint is projected into the zone of its own longitude, then the
-            // straight-line distance between the metre values is returned.
+            // Both endpoints are projected into the zone of the start longitude, so the metre
+            // values lie on one grid, then the straight-line distance between them is returned.
             int zone = GetZoneNumber(slon);
             UTMCoord spos = Coordinate.WGS84toUTM(new WGS84Coord(slat, slon), zone);
             WGS84Coord tmpcoord = new WGS84Coord(dlat, dlon);
-            int zone1 = Coordinate.GetZoneNumber(dlon);
-            UTMCoord dpos = Coordinate.WGS84toUTM(tmpcoord, zone1);
+            UTMCoord dpos = Coordinate.WGS84toUTM(tmpcoord, zone);
             return Coordinate.distancexy(spos.Easting, spos.Northing, dpos.Easting, dpos.Northing);
         }
 
@@ -162,8 +161,7 @@ namespace NMEAGEN
         {
             int zone = GetZoneNumber(spos.Longitude);
             UTMCoord sutmpos = Coordinate.WGS84toUTM(spos, zone);
-            int zone1 = Coordinate.GetZoneNumber(dpos.Longitude);
-            UTMCoord dutmpos = Coordinate.WGS84toUTM(dpos, zone1);
+            UTMCoord dutmpos = Coordinate.WGS84toUTM(dpos, zone);
             return Coordinate.distancexy(sutmpos.Easting, sutmpos.Northing, dutmpos.Easting, dutmpos.Northing);
         }
 

@@ -2,13 +2,15 @@
  * Reads map data from KML files by scanning them forward with XmlReader. The data is a map name,
  * the refPoint placemark, lane placemark names, per-lane point lists and lane line strings. Each
  * public method opens its own reader on the path and walks to Placemark elements. It matches their
- * name text, reads the coordinates that follow, and closes the reader on each normal return.
+ * name text, reads the coordinates that follow, and closes the reader on each return, a thrown
+ * exception included.
  * Tuples are read in KML's longitude,latitude order and become either WGS84Coord values or text
  * lines with six decimals. ReadQGISMAPCoordinates instead groups points by the SimpleData gid and
- * fills a MAPCoordinate.
+ * fills a MAPCoordinate. Numbers are read and written with the invariant culture's dot.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -59,7 +61,7 @@ namespace NMEAGEN
             string resultName = "";
 
             // XmlReader를 사용하여 KML 파일을 읽기 전용으로 엽니다.
-            XmlReader reader = XmlReader.Create(kmlPath);
+            using XmlReader reader = XmlReader.Create(kmlPath);
 
             // XML 데이터 읽기
             while (reader.Read())
@@ -106,7 +108,7 @@ namespace NMEAGEN
             string tmpStr = "";
             bool readFlag = false;
             string resultStr = "";
-            XmlReader reader = XmlReader.Create(kmlPath);
+            using XmlReader reader = XmlReader.Create(kmlPath);
 
             while (reader.Read())
             {
@@ -137,11 +139,11 @@ namespace NMEAGEN
                                         string[] coordinates = reader.ReadElementContentAsString().Split(',');
                                         if (coordinates.Length >= 2)
                                         {
-                                            double lat = double.Parse(coordinates[1]);
-                                            double lon = double.Parse(coordinates[0]);
+                                            double lat = double.Parse(coordinates[1], CultureInfo.InvariantCulture);
+                                            double lon = double.Parse(coordinates[0], CultureInfo.InvariantCulture);
                                             // Lines are appended, so each coordinates element in
                                             // the refPoint Placemark adds one line.
-                                            resultStr += $"{tmpStr}:{lat:F6},{lon:F6}\n";
+                                            resultStr += FormattableString.Invariant($"{tmpStr}:{lat:F6},{lon:F6}\n");
                                         }
                                     }
 
@@ -186,7 +188,7 @@ namespace NMEAGEN
             string tmpStr = "";
 
             // XmlReader를 사용하여 KML 파일을 읽기 전용으로 엽니다.
-            XmlReader reader = XmlReader.Create(kmlPath);
+            using XmlReader reader = XmlReader.Create(kmlPath);
 
             // 첫 번째 Document 찾기
             while (reader.Read())
@@ -240,7 +242,7 @@ namespace NMEAGEN
             int pointid = 1;
             int lanepointid = 0;
             string resultStr = "";
-            XmlReader reader = XmlReader.Create(kmlPath);
+            using XmlReader reader = XmlReader.Create(kmlPath);
 
             while (reader.Read())
             {
@@ -268,9 +270,9 @@ namespace NMEAGEN
                                         string[] coordinates = reader.ReadElementContentAsString().Split(',');
                                         if (coordinates.Length >= 2)
                                         {
-                                            double lat = double.Parse(coordinates[1]);
-                                            double lon = double.Parse(coordinates[0]);
-                                            resultStr += $"{tmpStr} P{lanepointid}:{lat:F6},{lon:F6}\n";
+                                            double lat = double.Parse(coordinates[1], CultureInfo.InvariantCulture);
+                                            double lon = double.Parse(coordinates[0], CultureInfo.InvariantCulture);
+                                            resultStr += FormattableString.Invariant($"{tmpStr} P{lanepointid}:{lat:F6},{lon:F6}\n");
                                             lanepointid++;
                                         }
                                     }
@@ -317,7 +319,7 @@ namespace NMEAGEN
             List<WGS84Coord> coordinatesList = new List<WGS84Coord>();
 
             // XmlReader를 사용하여 KML 파일을 읽기 전용으로 엽니다.
-            XmlReader reader = XmlReader.Create(kmlPath);
+            using XmlReader reader = XmlReader.Create(kmlPath);
 
             // 첫 번째 Document 찾기
             while (reader.Read())
@@ -344,15 +346,15 @@ namespace NMEAGEN
                                     // For "127.1,37.5,0 127.2,37.6,0" this yields two tuples. Each
                                     // is then split into longitude, latitude and an ignored
                                     // altitude.
-                                    string[] coordinates = reader.Value.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                                    string[] coordinates = reader.Value.Trim().Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                                     foreach (string coord in coordinates)
                                     {
                                         string[] latLon = coord.Split(',');
                                         if (latLon.Length >= 2)
                                         {
-                                            double lon = double.Parse(latLon[0]);
-                                            double lat = double.Parse(latLon[1]);
+                                            double lon = double.Parse(latLon[0], CultureInfo.InvariantCulture);
+                                            double lat = double.Parse(latLon[1], CultureInfo.InvariantCulture);
                                             coordinatesList.Add(new WGS84Coord(lat, lon));
                                         }
                                     }
@@ -382,7 +384,7 @@ namespace NMEAGEN
             List<string> gidlist = new List<string>();
 
             // XmlReader를 사용하여 KML 파일을 읽기 전용으로 엽니다.
-            XmlReader reader = XmlReader.Create(kmlPath);
+            using XmlReader reader = XmlReader.Create(kmlPath);
             // 현재 처리 중인 gid
             string? currentGid = null;
 
@@ -425,14 +427,14 @@ namespace NMEAGEN
                     reader.Read(); // coordinates 요소의 값을 읽기 위해 Read() 메서드 호출
                     if (currentGid != null)
                     {
-                        string[] coords = reader.Value.Trim().Split(' ');
+                        string[] coords = reader.Value.Trim().Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (var coord in coords)
                         {
                             string[] latLon = coord.Split(',');
                             // For "127.1,37.5", lat gets 127.1 and lon gets 37.5. The constructor
                             // call swaps them, so Latitude becomes 37.5 and Longitude 127.1.
-                            double lat = double.Parse(latLon[0]);
-                            double lon = double.Parse(latLon[1]);
+                            double lat = double.Parse(latLon[0], CultureInfo.InvariantCulture);
+                            double lon = double.Parse(latLon[1], CultureInfo.InvariantCulture);
                             dict[currentGid].Add(new WGS84Coord(lon, lat));
                         }
                     }
@@ -450,12 +452,12 @@ namespace NMEAGEN
                 i = i + 1;
             }
 
-            // 첫 번째 차선의 첫 좌표를 기준점으로 사용
+            // 좌표가 있는 첫 번째 차선의 첫 좌표를 기준점으로 사용
             if (i > 0)
             {
-                // The first point of the first lane becomes the reference point. When no gid is
-                // found, refpoint keeps its default.
-                coordinates.refpoint = coordinates.lanecoords[0][0];
+                // The first point of the first lane that has one becomes the reference point. When
+                // no gid is found, or no lane has a point, refpoint keeps its default.
+                coordinates.refpoint = coordinates.lanecoords.FirstOrDefault(lane => lane.Length > 0)?[0];
             }
 
             return coordinates;
