@@ -688,7 +688,16 @@ namespace NMEAVIEW
             if (path == null) return;
 
             // Encoding.Default is UTF-8 on .NET 8, so plain ASCII NMEA text reads unchanged.
-            _filestr2 = File.ReadAllText(path, Encoding.Default);
+            try
+            {
+                _filestr2 = File.ReadAllText(path, Encoding.Default);
+            }
+            catch (Exception ex)
+            {
+                // A file that is locked or cannot be read is reported, and no replay starts.
+                MessageBox.Show("파일을 읽을 수 없습니다.\n" + ex.Message, "NMEA", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             if (string.IsNullOrWhiteSpace(_filestr2))
             {
                 MessageBox.Show("파일 내용이 비어있습니다.", "NMEA", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -854,7 +863,15 @@ namespace NMEAVIEW
             var path = PickNmeaFile();
             if (path == null) return;
 
-            _filestr3 = File.ReadAllText(path, Encoding.Default);
+            try
+            {
+                _filestr3 = File.ReadAllText(path, Encoding.Default);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("파일을 읽을 수 없습니다.\n" + ex.Message, "NMEA", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             if (string.IsNullOrWhiteSpace(_filestr3))
             {
                 MessageBox.Show("파일 내용이 비어있습니다.", "NMEA", MessageBoxButton.OK, MessageBoxImage.Warning);
