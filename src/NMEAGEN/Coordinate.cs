@@ -95,12 +95,12 @@ namespace NMEAGEN
         {
             double x = coord.Latitude;
             double y = coord.Longitude;
-            double y1 = Math.Truncate(x);
-            double y2 = ((x - Math.Truncate(y1)) * 60);
-            double x1 = Math.Truncate(y);
-            double x2 = ((y - Math.Truncate(x1)) * 60);
-            double lat = y1 * 100 + y2;
-            double lon = x1 * 100 + x2;
+            double x1 = Math.Truncate(x);
+            double x2 = (x - x1) * 60;
+            double y1 = Math.Truncate(y);
+            double y2 = (y - y1) * 60;
+            double lat = x1 * 100 + x2;
+            double lon = y1 * 100 + y2;
             return new WGS84Coord(lat, lon);
         }
 
@@ -110,10 +110,10 @@ namespace NMEAGEN
         /// </summary>
         public static GPSCoord GPStoWGS84(WGS84Coord coord)
         {
-            int v1 = (int)(coord.Latitude);
-            double v2 = (((coord.Latitude - Math.Truncate(coord.Latitude))));
-            int v3 = (int)(coord.Longitude);
-            double v4 = (((coord.Longitude - Math.Truncate(coord.Longitude))));
+            int v1 = (int)coord.Latitude;
+            double v2 = coord.Latitude - Math.Truncate(coord.Latitude);
+            int v3 = (int)coord.Longitude;
+            double v4 = coord.Longitude - Math.Truncate(coord.Longitude);
             double lat = Math.Round(v1 * 100 + v2 * 60, 5);//소숫점 5자리에서 반올림
             double lon = Math.Round(v3 * 100 + v4 * 60, 5);
             return new GPSCoord(lat, lon);
@@ -127,7 +127,7 @@ namespace NMEAGEN
         public static WGS84Coord AddXYDistance(WGS84Coord coord, double deltaX, double deltaY)
         {
             int zone = GetZoneNumber(coord.Longitude);
-            UTMCoord utmCoord = Coordinate.WGS84toUTM(new WGS84Coord(coord.Latitude, coord.Longitude), zone);
+            UTMCoord utmCoord = Coordinate.WGS84toUTM(coord, zone);
             double x = utmCoord.Easting + deltaX;
             double y = utmCoord.Northing + deltaY;
             return Coordinate.UTMtoWGS84(new UTMCoord(x, y), zone);
@@ -135,7 +135,7 @@ namespace NMEAGEN
 
         public static double distancexy(double x1, double y1, double x2, double y2)
         {
-            return (double)Math.Sqrt(Math.Pow(x1 - x2, 2) + Math.Pow(y1 - y2, 2));
+            return Math.Sqrt(Math.Pow(x1 - x2, 2) + Math.Pow(y1 - y2, 2));
         }
 
         /// <summary>
@@ -152,8 +152,7 @@ namespace NMEAGEN
             // values lie on one grid, then the straight-line distance between them is returned.
             int zone = GetZoneNumber(slon);
             UTMCoord spos = Coordinate.WGS84toUTM(new WGS84Coord(slat, slon), zone);
-            WGS84Coord tmpcoord = new WGS84Coord(dlat, dlon);
-            UTMCoord dpos = Coordinate.WGS84toUTM(tmpcoord, zone);
+            UTMCoord dpos = Coordinate.WGS84toUTM(new WGS84Coord(dlat, dlon), zone);
             return Coordinate.distancexy(spos.Easting, spos.Northing, dpos.Easting, dpos.Northing);
         }
 
