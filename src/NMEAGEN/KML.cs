@@ -239,7 +239,6 @@ namespace NMEAGEN
         {
             string tmpStr = "";
             bool readFlag = false;
-            int pointid = 1;
             int lanepointid = 0;
             string resultStr = "";
             using XmlReader reader = XmlReader.Create(kmlPath);
@@ -260,7 +259,6 @@ namespace NMEAGEN
                             if (tmpStr == laneid)
                             {
                                 readFlag = true;
-                                pointid++;
                                 // Reset here so numbering starts at P0 for the matched Placemark.
                                 lanepointid = 0;
                                 while (reader.Read())
@@ -440,7 +438,6 @@ namespace NMEAGEN
                     }
                 }
             }
-            coordinates.laneid = new string[gidlist.Count];
             coordinates.laneid = gidlist.ToArray();
             // Creates one array per distinct gid, filled in the dictionary's enumeration order; i
             // ends as the number of lanes.
