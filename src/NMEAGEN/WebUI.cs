@@ -167,7 +167,7 @@ namespace nmeagen
                 // The two scripts run in sequence, and the second starts only after the first
                 // completes. An exception in the first skips the second.
                 await ExecJsAsync("clearAllMapPoints();");
-                await ExecJsAsync("clearAllNodeSpeedLimit();"); // ✅ 노드 최고속도 라벨도 함께 제거
+                await ExecJsAsync("clearAllNodeSpeedLimit();"); // 노드 최고속도 라벨도 함께 제거
             }
             catch (Exception ex)
             {

@@ -248,7 +248,7 @@ namespace NMEAVIEW
             {
                 // Re-posts itself to the UI thread when called from the serial or playback
                 // threads, so the TextBox is only ever touched on the dispatcher thread.
-                Dispatcher.BeginInvoke((Action)(() => SetRmcText(ch, text)));
+                Dispatcher.BeginInvoke(() => SetRmcText(ch, text));
                 return;
             }
 
@@ -400,7 +400,7 @@ namespace NMEAVIEW
 
                 AppendIncoming(_rx0, _rx0Lock, incoming);
 
-                // ✅ 완성된 라인(\n)만 파싱
+                // 완성된 라인(\n)만 파싱
                 while (TryPopLine(_rx0, _rx0Lock, out string line))
                 {
                     // Blank lines, for example from an extra CR/LF pair, are skipped.
@@ -418,7 +418,7 @@ namespace NMEAVIEW
                             // Parsing stays on the serial thread; only the text and map updates
                             // are queued to the UI thread. BeginInvoke does not block the reader
                             // while the UI catches up.
-                            Dispatcher.BeginInvoke((Action)(() =>
+                            Dispatcher.BeginInvoke(() =>
                             {
                                 // UI 텍스트 표시
                                 SetRmcText(0, rmcstring);
@@ -446,7 +446,7 @@ namespace NMEAVIEW
                                         $"setCenter({dlon.ToString(CultureInfo.InvariantCulture)},{dlat.ToString(CultureInfo.InvariantCulture)});";
                                     _ = MapView.ExecuteScriptAsync(centerstring);
                                 }
-                            }));
+                            });
                         }
                     }
                 }
@@ -483,7 +483,7 @@ namespace NMEAVIEW
 
                         if (TryParseRmcToLatLon(line, out string time, out double dlat, out double dlon))
                         {
-                            Dispatcher.BeginInvoke((Action)(() =>
+                            Dispatcher.BeginInvoke(() =>
                             {
                                 SetRmcText(1, rmcstring);
 
@@ -502,7 +502,7 @@ namespace NMEAVIEW
                                         $"setCenter({dlon.ToString(CultureInfo.InvariantCulture)},{dlat.ToString(CultureInfo.InvariantCulture)});";
                                     _ = MapView.ExecuteScriptAsync(centerstring);
                                 }
-                            }));
+                            });
                         }
                     }
                 }
